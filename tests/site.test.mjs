@@ -30,7 +30,9 @@ after(async () => {
 async function open() {
     const page = await browser.newPage();
     await page.goto(url);
-    await page.waitForFunction(() => document.querySelectorAll('.imgCrop_wrap').length === 5);
+    // Five crop UIs, styled by cropper.css
+    await page.waitForFunction(() => document.querySelectorAll('.imgCrop_wrap').length === 5
+        && getComputedStyle(document.querySelector('.imgCrop_wrap')).position === 'relative');
     return page;
 }
 
