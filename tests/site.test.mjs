@@ -57,7 +57,7 @@ const pixel = (page, src, x, y) => page.evaluate(async ([src, x, y]) => {
     return Array.from(canvas.getContext('2d').getImageData(Math.floor(x), Math.floor(y), 1, 1).data.slice(0, 3));
 }, [src, x, y]);
 
-const shown = ['300x225 crop', '300x225 crop', '300x225 crop', '300x225 crop', '300x225 crop'];
+const shown = Array(5).fill('300x225 crop');
 
 test('Crop and Undo work on one cropper and leave the others alone', async () => {
     const page = await open();
