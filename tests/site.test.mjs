@@ -71,11 +71,17 @@ test('Crop and Undo work on one cropper and leave the others alone', async () =>
     await page.close();
 });
 
-test('the image handler answers the cached JPEG, and 404 to a malformed id', async () => {
+test('the page loads for many visitors at once', async () => {
+    const statuses = await Promise.all(Array.from({ length: 200 }, () => fetch(url).then(r => r.status)));
+    assert.deepEqual(statuses.filter(status => status !== 200), []);
+});
+
+test('the image handler answers the cached JPEG, and 404 to a malformed or unknown id', async () => {
     const html = await (await fetch(url)).text();
     const image = await fetch(url + html.match(/src="(ImageCropper\.axd\?cropCacheId=[^"]+)"/)[1]);
     assert.equal(image.headers.get('content-type'), 'image/jpeg');
     assert.equal((await fetch(url + 'ImageCropper.axd?cropCacheId=not-a-guid')).status, 404);
+    assert.equal((await fetch(url + 'ImageCropper.axd?cropCacheId=' + crypto.randomUUID())).status, 404);
 });
 
 test('an area drawn with the mouse is held to 3:2 and cut out by Crop', async () => {

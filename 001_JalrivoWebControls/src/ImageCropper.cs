@@ -111,7 +111,7 @@ namespace Jalrivo.Web.Controls
 
         public long JpegQuality
         {
-            get { return (long)this.ViewState["jpegQuality"]; }
+            get { return (this.ViewState["jpegQuality"] == null ? 75 : (long)this.ViewState["jpegQuality"]); }
             set { this.ViewState["jpegQuality"] = value; }
         }
 

@@ -22,6 +22,11 @@ namespace Jalrivo.Web.Controls
             }
 
             byte[] buffer = context.Cache[cacheId.ToString()] as byte[];
+            if (buffer == null)
+            {
+                context.Response.StatusCode = 404;
+                return;
+            }
 
             context.Response.ContentType = "image/jpeg";
             context.Response.OutputStream.Write(buffer, 0, buffer.Length);

@@ -11,7 +11,7 @@
             <ItemTemplate>
                 <div class="cropper">
                     <jalrivo:ImageCropper ID="crop" runat="server" CropEnabled="true" CroppedImageWidth="300" CroppedImageHeight="200"
-                        MaintainAspectRatio="true" JpegQuality="90" CaptureKeys="true" />
+                        MaintainAspectRatio="true" CaptureKeys="true" />
                     <asp:Button ID="cropButton" runat="server" Text="Crop" OnClick="CropClick" />
                     <asp:Button ID="undoButton" runat="server" Text="Undo" OnClick="UndoClick" />
                 </div>

@@ -31,7 +31,7 @@ namespace Jalrivo.Web.Test
         protected void TestRepeaterItemDataBound(object sender, RepeaterItemEventArgs e)
         {
             var cropper = e.Item.FindControl("crop") as ImageCropper;
-            var stream = File.Open(Server.MapPath("~/sample.jpg"), FileMode.Open);
+            var stream = File.OpenRead(Server.MapPath("~/sample.jpg"));
             var image = new byte[stream.Length];
             stream.Read(image, 0, image.Length);
             stream.Dispose();

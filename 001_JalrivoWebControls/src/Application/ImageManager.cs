@@ -31,7 +31,10 @@ namespace Jalrivo.Web.Controls.Application
                 }
             }
             else
+            {
                 cropData.Buffer = sourceBuffer;
+                sourceBitmap.Dispose();
+            }
 
 
             Rectangle cropArea = GetCropArea(width, displayHeight, width, height);
@@ -118,6 +121,7 @@ namespace Jalrivo.Web.Controls.Application
             imageSection.CompositingQuality = CompositingQuality.HighQuality;
             imageSection.SmoothingMode = SmoothingMode.HighQuality;
             imageSection.DrawImage(sourceBitmap, destinationArea, sourceCropArea, GraphicsUnit.Pixel);
+            imageSection.Dispose();
 
             return result;
         }
