@@ -50,9 +50,9 @@ namespace Jalrivo.Web.Controls
 
                 this.InitImages();
 
-                float minRatio = (float)this.CroppedImageHeight / (float)this.CroppedImageWidth;
+                float aspectRatio = (float)this.CroppedImageHeight / (float)this.CroppedImageWidth;
                 System.IFormatProvider format = new System.Globalization.CultureInfo("en-US", true);
-                string minRatioStr = minRatio.ToString(format);
+                string aspectRatioStr = aspectRatio.ToString(format);
 
                 image.Attributes["onload"] = string.Format("InitCrop(this.id, {0},{1},{2},{3},{4},{5}, '{6}', {7}, {8}, {9});",
                     this.AllowQualityLoss?0:this.cropArea.MinWidth,
@@ -64,7 +64,7 @@ namespace Jalrivo.Web.Controls
                     this.cropCords.ClientID,
                     this.CaptureKeys.ToString().ToLower(),
                     this.MaintainAspectRatio?1:0,
-                    this.MaintainAspectRatio ? minRatioStr : "0");
+                    this.MaintainAspectRatio ? aspectRatioStr : "0");
 
                 this.image.ImageUrl = string.Format("{0}?cropCacheId={1}", httpHandlerPath, CacheKey);
                 this.cropCords.Value = string.Format("{0};{1};{2};{3}", this.cropArea.X, this.cropArea.Y, this.cropArea.Width, this.cropArea.Height);
