@@ -50,7 +50,7 @@ namespace Jalrivo.Web.Controls
 
                 this.InitImages();
 
-                float aspectRatio = (float)this.CroppedImageHeight / (float)this.CroppedImageWidth;
+                float aspectRatio = (float)this.CroppedImageHeight / this.CroppedImageWidth;
                 System.IFormatProvider format = new System.Globalization.CultureInfo("en-US", true);
                 string aspectRatioStr = aspectRatio.ToString(format);
 

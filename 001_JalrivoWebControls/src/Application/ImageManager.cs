@@ -17,8 +17,8 @@ namespace Jalrivo.Web.Controls.Application
 
             Bitmap sourceBitmap = new Bitmap(new MemoryStream(sourceBuffer));
 
-            float ratio = (float)sourceBitmap.Height / (float)sourceBitmap.Width;
-            float minRatio = (float)sourceBitmap.Width / (float)width;
+            float ratio = (float)sourceBitmap.Height / sourceBitmap.Width;
+            float minRatio = (float)sourceBitmap.Width / width;
 
             displayHeight = (int)(width * ratio);
 
@@ -70,16 +70,14 @@ namespace Jalrivo.Web.Controls.Application
         {
             Bitmap sourceBitmap = new Bitmap(new MemoryStream(cropData.Buffer));
 
-            int sourceCropWidth = sourceBitmap.Width;
-
-            float ratio = (float)sourceCropWidth / (float)width;
+            float ratio = (float)sourceBitmap.Width / width;
 
             int cropWidth = cropData.CropAreaCordinates.Width;
             int cropHeight = cropData.CropAreaCordinates.Height;
 
             if (!maintainAspectRatio)
             {
-                float displayHeightRatio = (float)cropHeight / (float)cropWidth;
+                float displayHeightRatio = (float)cropHeight / cropWidth;
                 height = (int)(width * displayHeightRatio);
             }
 
@@ -130,8 +128,8 @@ namespace Jalrivo.Web.Controls.Application
         {
             Rectangle cropArea;
 
-            float cropRatio = (float)destinationWidth / (float)destinationHeight;
-            float imageRatio = (float)sourceWidth / (float)sourceHeight;
+            float cropRatio = (float)destinationWidth / destinationHeight;
+            float imageRatio = (float)sourceWidth / sourceHeight;
 
             if (imageRatio > cropRatio)
             {
@@ -140,7 +138,7 @@ namespace Jalrivo.Web.Controls.Application
             }
             else
             {
-                int projectedHeight = (int)((float)destinationHeight / (float)destinationWidth * sourceWidth);
+                int projectedHeight = (int)((float)destinationHeight / destinationWidth * sourceWidth);
                 cropArea = new Rectangle(0, (sourceHeight - projectedHeight) / 2, sourceWidth, projectedHeight);
             }
 
