@@ -312,10 +312,10 @@ namespace Jalrivo.Web.Controls
 
         #endregion
 
-        #region IPostBackData Members
+        #region IPostBackDataHandler Members
 
         /// <summary>
-        /// Loads the post data manaually so we can support more than one
+        /// Loads the post data manually so we can support more than one
         /// ImageCropper control on a page
         /// </summary>
         /// <param name="postDataKey">The unique key for this control</param>
